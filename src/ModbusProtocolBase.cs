@@ -112,7 +112,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
     {
         byte fc = ModbusCodec.FunctionCodeForRead(kind);
         ushort txn = NextTxn();
-        byte[] request = ModbusCodec.BuildReadRequest(slaveAddress, kind, start, count, transaction: txn, rtu: !IsModbusTcp);
+        byte[] request = ModbusCodec.BuildReadRequest(slaveAddress, kind, start, count, txnId: txn, rtu: !IsModbusTcp);
         byte[] frame = await TransactAsync(request, slaveAddress, fc, count, txn, timeout, ct).ConfigureAwait(false);
         ushort[] result = ModbusCodec.ParseReadResponse(frame, kind, rtu: !IsModbusTcp, out byte respSlave, count);
         if (respSlave != slaveAddress)
@@ -127,7 +127,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
     {
         byte fc = ModbusCodec.FunctionCodeForRead(kind);
         ushort txn = NextTxn();
-        byte[] request = ModbusCodec.BuildReadRequest(slaveAddress, kind, start, count, transaction: txn, rtu: !IsModbusTcp);
+        byte[] request = ModbusCodec.BuildReadRequest(slaveAddress, kind, start, count, txnId: txn, rtu: !IsModbusTcp);
         byte[] frame = await TransactAsync(request, slaveAddress, fc, count, txn, timeout, ct).ConfigureAwait(false);
         int n = ModbusCodec.ParseReadResponse(frame, kind, rtu: !IsModbusTcp, destination.Span, out byte respSlave);
         if (respSlave != slaveAddress)
@@ -139,8 +139,9 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
     public async Task WriteSingleAsync(byte slaveAddress, RegisterKind kind, ushort address, ushort value, TimeSpan timeout, CancellationToken ct)
     {
         byte fc = ModbusCodec.FunctionCodeForWriteSingle(kind);
+        if (kind == RegisterKind.Coil && value != 0) value = 0xFF00;
         ushort txn = NextTxn();
-        byte[] request = ModbusCodec.BuildWriteSingleRequest(slaveAddress, kind, address, value, transaction: txn, rtu: !IsModbusTcp);
+        byte[] request = ModbusCodec.BuildWriteSingleRequest(slaveAddress, kind, address, value, txnId: txn, rtu: !IsModbusTcp);
         byte[] frame = await TransactAsync(request, slaveAddress, fc, 0, txn, timeout, ct).ConfigureAwait(false);
         ModbusCodec.ParseWriteResponse(frame, rtu: !IsModbusTcp);
         // The echo is compared after the response is parsed so that an exception reply is reported
@@ -153,7 +154,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
     {
         byte fc = ModbusCodec.FunctionCodeForWriteMulti(kind);
         ushort txn = NextTxn();
-        byte[] request = ModbusCodec.BuildWriteMultiRequest(slaveAddress, kind, start, values, transaction: txn, rtu: !IsModbusTcp);
+        byte[] request = ModbusCodec.BuildWriteMultiRequest(slaveAddress, kind, start, values, txnId: txn, rtu: !IsModbusTcp);
         byte[] frame = await TransactAsync(request, slaveAddress, fc, 0, txn, timeout, ct).ConfigureAwait(false);
         ModbusCodec.ParseWriteResponse(frame, rtu: !IsModbusTcp);
         // FC16 echoes the start address and the register count, not the written values.
@@ -240,7 +241,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(writeData);
         ushort txn = NextTxn();
-        byte[] request = ModbusCodec.BuildReadWriteMultipleRequest(slaveAddress, startWrite, writeData, startRead, readCount, rtu: !IsModbusTcp, transaction: txn);
+        byte[] request = ModbusCodec.BuildReadWriteMultipleRequest(slaveAddress, startWrite, writeData, startRead, readCount, rtu: !IsModbusTcp, txnId: txn);
         // TransactAsync 拿帧 → 自行解析（响应体 = 字节数 + 2N 字节 regs）。
         BindDecoder(slaveAddress, 23, readCount);
         byte[] frame = await TransactAsync(request, slaveAddress, 23, readCount, txn, timeout ?? DefaultTimeout, ct).ConfigureAwait(false);

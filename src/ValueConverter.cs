@@ -29,15 +29,6 @@ public static class ValueConverter
         {
             throw new ArgumentException($"Need {RegisterCount(type)} registers for {type}, got {regs.Length}.", nameof(regs));
         }
-        if (type == ModbusDataType.Int16)
-        {
-            // unchecked reinterprets the raw word as signed, so 0xFFFF reads as -1, not 65535.
-            return unchecked((short)regs[0]);
-        }
-        if (type == ModbusDataType.UInt16)
-        {
-            return regs[0];
-        }
         if (type == ModbusDataType.Bit)
         {
             if (bitIndex == null || bitIndex < 0 || bitIndex > 15)
@@ -55,6 +46,9 @@ public static class ValueConverter
         ToCanonicalBytes(regs[..RegisterCount(type)], order, bytes);
         return type switch
         {
+            // A single word still takes the byte swap of BADC and DCBA; 0xFFFF reads as -1 for Int16.
+            ModbusDataType.Int16 => BinaryPrimitives.ReadInt16BigEndian(bytes),
+            ModbusDataType.UInt16 => BinaryPrimitives.ReadUInt16BigEndian(bytes),
             ModbusDataType.Int32 => BinaryPrimitives.ReadInt32BigEndian(bytes),
             ModbusDataType.UInt32 => BinaryPrimitives.ReadUInt32BigEndian(bytes),
             ModbusDataType.Float32 => BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32BigEndian(bytes)),
@@ -87,6 +81,56 @@ public static class ValueConverter
             default:
                 return false;
         }
+    }
+
+    /// <summary>
+    /// The inverse of ReadRaw and ApplyScale: raw = (value - offset) / scale, laid out big-endian in
+    /// RegisterCount(type) words and then put into <paramref name="order"/>. Returns false when the
+    /// type cannot hold the value; Bit is refused, since one bit cannot be written as a whole word.
+    /// </summary>
+    public static bool TryEncode(double value, ModbusDataType type, WordOrder order, double scale, double offset, out ushort[] regs)
+    {
+        regs = [];
+        double raw = (value - offset) / scale;
+        ulong bits;
+        switch (type)
+        {
+            case ModbusDataType.Float32:
+                float f = (float)raw;
+                // A finite value beyond float's range would turn into infinity.
+                if (float.IsInfinity(f) && double.IsFinite(raw)) return false;
+                bits = (uint)BitConverter.SingleToInt32Bits(f);
+                break;
+            case ModbusDataType.Float64:
+                bits = (ulong)BitConverter.DoubleToInt64Bits(raw);
+                break;
+            case ModbusDataType.UInt64:
+                if (double.IsNaN(raw) || !TryRoundToDecimal(raw, out decimal d) || d < 0 || d > ulong.MaxValue) return false;
+                bits = (ulong)d;
+                break;
+            case ModbusDataType.Bit:
+                return false;
+            default:
+                if (double.IsNaN(raw) || !TryRoundToInt64(raw, out long v)) return false;
+                (long min, long max) = type switch
+                {
+                    ModbusDataType.Int16 => (short.MinValue, short.MaxValue),
+                    ModbusDataType.UInt16 => (ushort.MinValue, ushort.MaxValue),
+                    ModbusDataType.Int32 => (int.MinValue, int.MaxValue),
+                    ModbusDataType.UInt32 => (uint.MinValue, uint.MaxValue),
+                    ModbusDataType.Int64 => (long.MinValue, long.MaxValue),
+                    _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
+                };
+                if (v < min || v > max) return false;
+                bits = unchecked((ulong)v);
+                break;
+        }
+        // The low RegisterCount(type) words of the 8 big-endian bytes hold the value; for signed
+        // types that is its two's complement, e.g. -1 as Int16 gives FF FF.
+        Span<byte> bytes = stackalloc byte[8];
+        BinaryPrimitives.WriteUInt64BigEndian(bytes, bits);
+        regs = FromCanonicalBytes(bytes[(8 - RegisterCount(type) * 2)..], order);
+        return true;
     }
 
     private static bool TryRoundToInt64(double rawReal, out long v)
