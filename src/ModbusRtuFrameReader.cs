@@ -291,7 +291,7 @@ public sealed class ModbusRtuOverTcpFrameDecoder
                 // unit + (fc|0x80) + code + CRC.
                 size = 5;
             }
-            else if (_functionCode is 0x01 or 0x02 or 0x03 or 0x04)
+            else if (_functionCode is 0x01 or 0x02 or 0x03 or 0x04 or 0x17)
             {
                 if (_count < 3)
                 {
