@@ -61,13 +61,7 @@ public class CodecTests
     {
         var pdu = new byte[256];
         int length = buildPdu(pdu);
-        var frame = new byte[length + 3];
-        frame[0] = slave;
-        pdu.AsSpan(0, length).CopyTo(frame.AsSpan(1));
-        ushort crc = Crc16.Compute(frame.AsSpan(0, length + 1));
-        frame[^2] = (byte)crc;
-        frame[^1] = (byte)(crc >> 8);
-        return frame;
+        return Loopback.RtuFrame([slave, .. pdu[..length]]);
     }
 
     private static byte[] TcpReply(Func<byte[], int> buildPdu)

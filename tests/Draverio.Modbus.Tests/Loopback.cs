@@ -41,6 +41,13 @@ internal static class Loopback
         return reply;
     }
 
+    /// <summary>An RTU frame: the body (slave and PDU) and its CRC, low byte first.</summary>
+    public static byte[] RtuFrame(params byte[] body)
+    {
+        ushort crc = Crc16.Compute(body);
+        return [.. body, (byte)crc, (byte)(crc >> 8)];
+    }
+
     /// <summary>Opens the client and runs every J1/J2 call and a typed value against the store of unit 1.</summary>
     public static async Task ExerciseAsync(ModbusProtocolBase client, SlaveDataStore store)
     {

@@ -67,7 +67,7 @@ public class RtuTests
             await using var client = ModbusFactory.CreateRtuOverTcp("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
             await client.OpenAsync();
             using var peer = await listener.AcceptSocketAsync();
-            byte[] reply = RtuFrame(1, 0x03, 2, 0x12, 0x34);
+            byte[] reply = Loopback.RtuFrame(1, 0x03, 2, 0x12, 0x34);
 
             Task<ushort[]> noisy = client.ReadHoldingRegistersAsync(1, 0, 1);
             await peer.ReceiveAsync(new byte[8]);
@@ -121,12 +121,6 @@ public class RtuTests
             await transport.CloseAsync();
             listener.Stop();
         }
-    }
-
-    private static byte[] RtuFrame(params byte[] body)
-    {
-        ushort crc = Crc16.Compute(body);
-        return [.. body, (byte)crc, (byte)(crc >> 8)];
     }
 }
 
