@@ -53,6 +53,9 @@ public sealed class ModbusRtuOverTcp : ModbusProtocolBase
     {
         if (IsOpen) return Task.CompletedTask;
         Transport ??= new TcpTransport(_host, _port);
+        // A read still pending from an earlier link belongs to its closed socket, so the new link
+        // starts without it.
+        _pendingRead = null;
         return base.OpenAsync(ct);
     }
 

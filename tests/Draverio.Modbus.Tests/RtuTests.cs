@@ -90,6 +90,33 @@ public class RtuTests
     }
 
     [Fact]
+    public async Task RtuOverTcp_ReopenedAfterACallThatTimedOut_GetsItsReply()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            await using var client = ModbusFactory.CreateRtuOverTcp("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            client.DefaultTimeout = TimeSpan.FromMilliseconds(300);
+            await client.OpenAsync();
+            using var silent = await listener.AcceptSocketAsync();
+            await Assert.ThrowsAsync<TimeoutException>(() => client.ReadHoldingRegistersAsync(1, 0, 1));
+
+            await client.CloseAsync();
+            await client.OpenAsync();
+            using var peer = await listener.AcceptSocketAsync();
+            Task<ushort[]> read = client.ReadHoldingRegistersAsync(1, 0, 1);
+            await peer.ReceiveAsync(new byte[8]);
+            await peer.SendAsync(Loopback.RtuFrame(1, 0x03, 2, 0x12, 0x34));
+            Assert.Equal(new ushort[] { 0x1234 }, await read);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public async Task RtuFrameReader_ClosesAFrameOnTheGap_AndCountsAnOverflow()
     {
         Assert.Equal(38500d / 9600, ModbusFactory.FrameGapFor(9600).TotalMilliseconds, 3);
