@@ -556,8 +556,8 @@ public static class ModbusCodec
         if (readCount == 0 || readCount > MaxFc23ReadCount)
             throw new ArgumentOutOfRangeException(nameof(readCount), $"QuantityToRead must be 1..{MaxFc23ReadCount}.");
 
-        // The FC23 PDU is FC(1) + wrStart(2) + wrCount(2) + byteCount(1) + data + rdStart(2) +
-        // rdCount(2). For example 2 registers give 14.
+        // The FC23 PDU is FC(1) + rdStart(2) + rdCount(2) + wrStart(2) + wrCount(2) +
+        // byteCount(1) + data. For example 2 registers give 14.
         int pduLength = 10 + writeData.Length * 2;
 
         int frameLen = rtu ? 1 + pduLength + 2 : 7 + pduLength;
@@ -567,23 +567,21 @@ public static class ModbusCodec
         // Fields are written after the slave or MBAP prefix. The prefix itself is filled last.
         var w = frame.AsSpan(off);
         w[0] = ReadWriteMultipleRegistersFc;                  // 0x17
-        w[1] = (byte)(startWrite >> 8);
-        w[2] = (byte)(startWrite & 0xFF);
-        w[3] = (byte)(writeData.Length >> 8);
-        w[4] = (byte)(writeData.Length & 0xFF);
-        w[5] = (byte)(writeData.Length * 2);
+        w[1] = (byte)(startRead >> 8);
+        w[2] = (byte)(startRead & 0xFF);
+        w[3] = (byte)(readCount >> 8);
+        w[4] = (byte)(readCount & 0xFF);
+        w[5] = (byte)(startWrite >> 8);
+        w[6] = (byte)(startWrite & 0xFF);
+        w[7] = (byte)(writeData.Length >> 8);
+        w[8] = (byte)(writeData.Length & 0xFF);
+        w[9] = (byte)(writeData.Length * 2);
 
         for (int i = 0; i < writeData.Length; i++)
         {
-            w[6 + i * 2] = (byte)(writeData[i] >> 8);
-            w[7 + i * 2] = (byte)(writeData[i] & 0xFF);
+            w[10 + i * 2] = (byte)(writeData[i] >> 8);
+            w[11 + i * 2] = (byte)(writeData[i] & 0xFF);
         }
-
-        int readPos = 6 + writeData.Length * 2;
-        w[readPos] = (byte)(startRead >> 8);
-        w[readPos + 1] = (byte)(startRead & 0xFF);
-        w[readPos + 2] = (byte)(readCount >> 8);
-        w[readPos + 3] = (byte)(readCount & 0xFF);
 
         if (rtu)
         {
@@ -606,7 +604,7 @@ public static class ModbusCodec
 
     /// <summary>
     /// Validates an FC23 request PDU and extracts
-    /// <c>[StartWrite(2) + WriteCount(2) + ByteCount(1) + DATA(...)] + [StartRead(2) + ReadCount(2)]</c>.
+    /// <c>[StartRead(2) + ReadCount(2)] + [StartWrite(2) + WriteCount(2) + ByteCount(1) + DATA(...)]</c>.
     ///
     /// <paramref name="pdu"/> is already transport-unwrapped (excludes MBAP head or RTU slave+CRC).
     /// </summary>
@@ -624,26 +622,23 @@ public static class ModbusCodec
         startRead = 0;
         readCount = 0;
 
-        // PDU = FC(1) + WR_Start(2) + WR_Count(2) + WR_ByteCount(1) + DATA(N × 2) + RD_Start(2) + RD_Count(2)
-        if (pdu.Length < 9) return false;
+        // PDU = FC(1) + RD_Start(2) + RD_Count(2) + WR_Start(2) + WR_Count(2) + WR_ByteCount(1) + DATA(N × 2)
+        if (pdu.Length < 10) return false;
 
-        startWrite = (ushort)((pdu[1] << 8) | pdu[2]);
-        writeCount = (ushort)((pdu[3] << 8) | pdu[4]);
-        byte byteCount = pdu[5];
+        startRead = (ushort)((pdu[1] << 8) | pdu[2]);
+        readCount = (ushort)((pdu[3] << 8) | pdu[4]);
+        startWrite = (ushort)((pdu[5] << 8) | pdu[6]);
+        writeCount = (ushort)((pdu[7] << 8) | pdu[8]);
+        byte byteCount = pdu[9];
 
         if (writeCount == 0 || writeCount > MaxFc23WriteCount) return false;
         if (byteCount != writeCount * 2) return false;
 
         // Bounds check before slicing write data
-        int readOffset = 6 + byteCount;
-        // The read fields sit after the variable write data, so the length is checked at that
-        // offset before any indexing. Extra trailing bytes are not rejected here.
-        if (pdu.Length < readOffset + 4) return false;
+        // The write values end the PDU. Extra trailing bytes are not rejected here.
+        if (pdu.Length < 10 + byteCount) return false;
 
-        writeData = pdu.Slice(6, byteCount);
-
-        startRead = (ushort)((pdu[readOffset] << 8) | pdu[readOffset + 1]);
-        readCount = (ushort)((pdu[readOffset + 2] << 8) | pdu[readOffset + 3]);
+        writeData = pdu.Slice(10, byteCount);
 
         if (readCount == 0 || readCount > MaxFc23ReadCount) return false;
 

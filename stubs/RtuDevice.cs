@@ -76,7 +76,7 @@ public sealed class RtuDevice
     {
         <= 6 => 8,
         15 or 16 => count > 6 ? 9 + buffer[6] : int.MaxValue,
-        23 => count > 6 ? 13 + buffer[6] : int.MaxValue,
+        23 => count > 10 ? 13 + buffer[10] : int.MaxValue,
         _ => count,
     };
 }

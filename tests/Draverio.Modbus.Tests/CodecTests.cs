@@ -23,10 +23,12 @@ public class CodecTests
         Assert.True(ModbusCodec.TryParseWriteSingleRequest(ModbusCodec.BuildWriteSingleRequest(3, RegisterKind.Coil, 1, 0xFF00, rtu: false).AsSpan(MbapHeader.Length), out kind, out _, out ushort value));
         Assert.Equal((RegisterKind.Coil, (ushort)0xFF00), (kind, value));
 
-        byte[] fc23 = ModbusCodec.BuildReadWriteMultipleRequest(3, 10, [7, 8], 20, 3, rtu: false);
+        // FC23 lays out the read fields first: read 6 from 0x0003, write 00FF x3 at 0x000E.
+        byte[] fc23 = ModbusCodec.BuildReadWriteMultipleRequest(3, 0x0E, [0xFF, 0xFF, 0xFF], 0x03, 6, rtu: false);
+        Assert.Equal(new byte[] { 0x17, 0, 3, 0, 6, 0, 0x0E, 0, 3, 6, 0, 0xFF, 0, 0xFF, 0, 0xFF }, fc23[MbapHeader.Length..]);
         Assert.True(ModbusCodec.TryParseReadWriteMultipleRequest(fc23.AsSpan(MbapHeader.Length), out ushort ws, out ushort wc, out var wd, out ushort rs, out ushort rc));
-        Assert.Equal(((ushort)10, (ushort)2, (ushort)20, (ushort)3), (ws, wc, rs, rc));
-        Assert.Equal(new byte[] { 0, 7, 0, 8 }, wd.ToArray());
+        Assert.Equal(((ushort)0x0E, (ushort)3, (ushort)3, (ushort)6), (ws, wc, rs, rc));
+        Assert.Equal(new byte[] { 0, 0xFF, 0, 0xFF, 0, 0xFF }, wd.ToArray());
 
         byte[] reply = RtuReply(3, pdu => ModbusCodec.BuildReadResponsePdu(pdu, RegisterKind.HoldingRegister, [0x1234, 5]));
         Assert.Equal(new ushort[] { 0x1234, 5 }, ModbusCodec.ParseReadResponse(reply, RegisterKind.HoldingRegister, rtu: true, out byte slave));

@@ -21,7 +21,7 @@ public class ServerTests
         Assert.Equal(new byte[] { 0xAB, 0x01 }, await Loopback.RawRequestAsync(server.Port, 1, 0x2B, 0x0E, 1, 0));
         // FC16 and FC23 past the end of the area.
         Assert.Equal(new byte[] { 0x90, 0x02 }, await Loopback.RawRequestAsync(server.Port, 1, 0x10, 0, 9, 0, 2, 4, 0, 1, 0, 2));
-        Assert.Equal(new byte[] { 0x97, 0x02 }, await Loopback.RawRequestAsync(server.Port, 1, 0x17, 0, 9, 0, 2, 4, 0, 1, 0, 2, 0, 0, 0, 1));
+        Assert.Equal(new byte[] { 0x97, 0x02 }, await Loopback.RawRequestAsync(server.Port, 1, 0x17, 0, 0, 0, 1, 0, 9, 0, 2, 4, 0, 1, 0, 2));
         Assert.Equal(new ushort[10], ReadAll(store));
         Assert.Equal(14, traced.Count);
         Assert.Equal(7, traced.Count(outbound => outbound));
