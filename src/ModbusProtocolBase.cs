@@ -212,20 +212,18 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
             throw new ArgumentException("Typed read only supports HoldingRegister/InputRegister; coils use ReadHoldingCoilsAsync.", nameof(kind));
         ModbusDataType type = MapDataType<T>();
         ushort[] regs = await ReadAsync(slaveAddress, kind, start, (ushort)ValueConverter.RegisterCount(type), DefaultTimeout, ct).ConfigureAwait(false);
-        double raw = ValueConverter.ReadRaw(regs, type, order ?? DefaultWordOrder);
-        // The value is decoded through double, so 64-bit integers above 2^53 can lose low bits on
-        // this path, unlike ReadBulkAsync.
-        return (T)Convert.ChangeType(raw, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+        // Decoded as ReadBulkAsync does, not through double, so 64-bit integers above 2^53 keep
+        // their low bits.
+        return DecodeOne<T>(regs, type, order ?? DefaultWordOrder);
     }
 
-    /// <summary>按 <see cref="ModbusDataType"/> 写标量值。<paramref name="value"/> 强转为 double 再按目标类型编码；
+    /// <summary>按 <see cref="ModbusDataType"/> 写标量值。<paramref name="value"/> 经 <see cref="TryEncodeOne"/> 按目标类型编码；
     /// 单寄存器用 FC06，多寄存器用 FC16 一次写入。
     /// <paramref name="order"/> 为 null 时用 <see cref="DefaultWordOrder"/>。</summary>
     public async Task WriteValueAsync<T>(byte slaveAddress, ushort address, T value, WordOrder? order = null, CancellationToken ct = default)
     {
         ModbusDataType type = MapDataType<T>();
-        double raw = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
-        if (!ValueConverter.TryEncode(raw, type, order ?? DefaultWordOrder, 1d, 0d, out ushort[] regs))
+        if (!TryEncodeOne(value, type, order ?? DefaultWordOrder, out ushort[] regs))
             throw new ArgumentException($"Value {value} cannot be encoded as {type}.", nameof(value));
         // A one-register type is written with FC06, and wider types are written with a single FC16
         // so the words land together.
@@ -307,8 +305,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         int offset = 0;
         for (int i = 0; i < values.Count; i++)
         {
-            double raw = Convert.ToDouble(values[i], System.Globalization.CultureInfo.InvariantCulture);
-            if (!ValueConverter.TryEncode(raw, type, effectiveOrder, 1d, 0d, out var regs))
+            if (!TryEncodeOne(values[i], type, effectiveOrder, out var regs))
                 throw new ArgumentException($"Value {values[i]} cannot be encoded as {type}.", nameof(values));
             regs.CopyTo(flat.AsSpan(offset));
             offset += regs.Length;
@@ -362,6 +359,19 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
             ModbusDataType.Float64 => (T)Convert.ChangeType(BitConverter.Int64BitsToDouble(BinaryPrimitives.ReadInt64BigEndian(raw)), typeof(T), System.Globalization.CultureInfo.InvariantCulture),
             _ => throw new ArgumentOutOfRangeException(nameof(type), type, null),
         };
+    }
+
+    /// <summary>单值编码：64 位整数按位写入（不经 double，超过 2^53 不丢低位），其余强转为 double 交 <see cref="ValueConverter.TryEncode"/>。</summary>
+    private static bool TryEncodeOne<T>(T value, ModbusDataType type, WordOrder order, out ushort[] regs)
+    {
+        if (value is long or ulong)
+        {
+            Span<byte> bytes = stackalloc byte[8];
+            BinaryPrimitives.WriteUInt64BigEndian(bytes, value is ulong u ? u : unchecked((ulong)(long)(object)value));
+            regs = ValueConverter.FromCanonicalBytes(bytes, order);
+            return true;
+        }
+        return ValueConverter.TryEncode(Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture), type, order, 1d, 0d, out regs);
     }
 
     /// <summary>泛型 T → <see cref="ModbusDataType"/> 枚举映射（编译期已知类型，直接分支）。</summary>

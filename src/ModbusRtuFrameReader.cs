@@ -86,13 +86,14 @@ public sealed class ModbusRtuFrameReader
                     _pendingRead = null;
                     throw;
                 }
-                // A zero-byte read before any data loops back and starts another read instead of
-                // returning an empty frame.
+                // A zero-byte read before any data means the peer closed the stream; looping on
+                // it would spin forever on completed reads.
                 _pendingRead = null;
-                if (read > 0)
+                if (read == 0)
                 {
-                    Append(_chunk, read);
+                    throw new IOException("Transport closed by remote peer.");
                 }
+                Append(_chunk, read);
             }
             else
             {

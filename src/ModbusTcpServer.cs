@@ -179,12 +179,12 @@ public sealed class ModbusTcpServer : IAsyncDisposable
                 continue;
             }
 
+            // The socket is recorded before its handler runs, so the handler's finally always
+            // finds and reaps it; the task replaces the placeholder only while the entry stands.
+            _connections[socket] = Task.CompletedTask;
             // Task.Run keeps a slow or blocking handler from stalling the accept loop.
             var task = Task.Run(() => ConnectionLoopAsync(socket, ct));
-            _connections[socket] = task;
-            // A connection that finished before it was recorded would never be reaped by its own
-            // finally, so it is removed here.
-            if (task.IsCompleted) _connections.TryRemove(socket, out _);
+            _connections.TryUpdate(socket, task, Task.CompletedTask);
         }
     }
 

@@ -136,9 +136,9 @@ public static class ValueConverter
     private static bool TryRoundToInt64(double rawReal, out long v)
     {
         v = 0;
-        // The bounds sit just inside long's range (about ±9.22e18), so the cast below cannot
+        // The bounds are long's range (-2^63 up to, not including, 2^63), so the cast below cannot
         // overflow.
-        if (rawReal < -9.3e18 || rawReal > 9.3e18) return false;
+        if (rawReal < long.MinValue || rawReal >= 9223372036854775808d) return false;
         v = (long)Math.Round(rawReal, 0, MidpointRounding.AwayFromZero);
         return true;
     }
@@ -181,7 +181,7 @@ public static class ValueConverter
     /// <summary>
     /// The inverse of ToCanonicalBytesInternal for the same order; an odd trailing byte is ignored.
     /// </summary>
-    private static ushort[] FromCanonicalBytes(ReadOnlySpan<byte> canonical, WordOrder order)
+    internal static ushort[] FromCanonicalBytes(ReadOnlySpan<byte> canonical, WordOrder order)
     {
         int wordCount = canonical.Length / 2;
         var result = new ushort[wordCount];

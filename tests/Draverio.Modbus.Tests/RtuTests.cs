@@ -142,6 +142,10 @@ public class RtuTests
             await peer.SendAsync(new byte[ModbusRtuFrameReader.MaxFrameBytes + 40]);
             Assert.Equal(40, (await reader.ReadFrameAsync(default)).Length);
             Assert.Equal(1, reader.OverflowDropCount);
+
+            // A peer that closes the stream ends the wait for a frame with an IOException, not a spin.
+            peer.Shutdown(SocketShutdown.Both);
+            await Assert.ThrowsAsync<IOException>(() => Task.Run(() => reader.ReadFrameAsync(default).AsTask()).WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally
         {
