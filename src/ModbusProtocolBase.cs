@@ -413,7 +413,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         // 单飞事务门禁：CAS 0→1；已有在飞事务则抛，不排队不复用缓冲
         if (Interlocked.CompareExchange(ref _inFlight, 1, 0) != 0)
         {
-            throw new InvalidOperationException($"Concurrent Modbus transaction detected (slave {slaveAddress}, FC 0x{fc:X2}); calls on one client instance must be serialized per link (spec M-C-02).");
+            throw new InvalidOperationException($"Concurrent Modbus transaction detected (slave {slaveAddress}, FC 0x{fc:X2}); calls on one client instance must be serialized per link.");
         }
         try
         {
