@@ -656,7 +656,7 @@ public static class ModbusCodec
         // is written.
         ushort byteCount = (ushort)(readData.Length * 2);
 
-        dest[0] = (byte)ReadWriteMultipleRegistersFc;
+        dest[0] = ReadWriteMultipleRegistersFc;
         dest[1] = (byte)byteCount;
         for (int i = 0; i < readData.Length; i++)
         {

@@ -241,14 +241,14 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         ushort txn = NextTxn();
         byte[] request = ModbusCodec.BuildReadWriteMultipleRequest(slaveAddress, startWrite, writeData, startRead, readCount, rtu: !IsModbusTcp, txnId: txn);
         // TransactAsync 拿帧 → 自行解析（响应体 = 字节数 + 2N 字节 regs）。
-        BindDecoder(slaveAddress, 23, readCount);
-        byte[] frame = await TransactAsync(request, slaveAddress, 23, readCount, txn, timeout ?? DefaultTimeout, ct).ConfigureAwait(false);
+        BindDecoder(slaveAddress, ModbusCodec.ReadWriteMultipleRegistersFc, readCount);
+        byte[] frame = await TransactAsync(request, slaveAddress, ModbusCodec.ReadWriteMultipleRegistersFc, readCount, txn, timeout ?? DefaultTimeout, ct).ConfigureAwait(false);
         byte respSlave;
         ReadOnlySpan<byte> pdu;
         if (IsModbusTcp)
         {
             respSlave = MbapHeader.ReadUnitId(frame);
-            pdu = frame.AsSpan(7);
+            pdu = frame.AsSpan(MbapHeader.Length);
         }
         else
         {
@@ -265,7 +265,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
             throw new ModbusException((ModbusExceptionCode)pdu[1]);
         // The byte-count check guards the Slice below against a byte count larger than the bytes
         // actually received.
-        if (pdu[0] != 23 || pdu.Length < 2 + pdu[1])
+        if (pdu[0] != ModbusCodec.ReadWriteMultipleRegistersFc || pdu.Length < 2 + pdu[1])
             throw new ModbusProtocolException("FC23 response PDU malformed.");
         byte byteCount = pdu[1];
         ReadOnlySpan<byte> data = pdu.Slice(2, byteCount);
@@ -299,7 +299,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         int totalRegs = values.Count * regsPerValue;
         // 123 is the FC16 per-request register limit; for example 62 Int32 values take 124
         // registers and are rejected.
-        if (totalRegs > 123)
+        if (totalRegs > ModbusCodec.MaxWriteRegisterCount)
             throw new ArgumentOutOfRangeException(nameof(values), values.Count, $"FC16 单次最多 123 寄存器；{values.Count} 个 {typeof(T).Name} 占 {totalRegs} 寄存器，超过上限需分批写入。");
         ushort[] flat = new ushort[totalRegs];
         int offset = 0;
@@ -325,7 +325,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         int totalRegs = count * registerCountPerValue;
         // 125 is the FC03/FC04 per-request limit; for example 32 Float64 values take 128 registers
         // and are rejected.
-        if (totalRegs > 125)
+        if (totalRegs > ModbusCodec.MaxRegisterCount)
         {
             string fc = kind == RegisterKind.HoldingRegister ? "FC03" : "FC04";
             throw new ArgumentOutOfRangeException(nameof(count), count, $"{fc} 单次最多 125 寄存器；{count} 个 {typeof(T).Name} 占 {totalRegs} 寄存器，超过上限需分批读取。");
@@ -481,7 +481,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
             throw new ModbusProtocolException($"Write echo slave {echoSlave} does not match request slave {slaveAddress}.");
         }
         // PDU 结构：TCP = [PDU...] 从 frame[7] 起（6 MBAP + 1 unitId）；RTU = [slave, PDU..., CRC(2)]（PDU 从 frame[1] 起）。
-        int pduStart = rtu ? 1 : 7;
+        int pduStart = rtu ? 1 : MbapHeader.Length;
         // For FC05, FC06 and FC16 the echo is the function code followed by two big-endian words,
         // at PDU offsets 1..2 and 3..4.
         ushort echoAddress = (ushort)((frame[pduStart + 1] << 8) | frame[pduStart + 2]);

@@ -23,7 +23,7 @@ public sealed class ModbusRtuFrameReader
 
     private readonly ITransport _transport;
     private readonly TimeProvider _time;
-    private readonly byte[] _buffer = new byte[260];
+    private readonly byte[] _buffer = new byte[MaxFrameBytes];
     /// <summary>
     /// Reads land in _chunk first and are then copied, so a read left pending across calls never
     /// writes into _buffer directly.

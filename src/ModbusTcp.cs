@@ -12,7 +12,7 @@ public sealed class ModbusTcp : ModbusProtocolBase
 {
     private readonly string _host;
     private readonly int _port;
-    private readonly byte[] _headerBuf = new byte[7];
+    private readonly byte[] _headerBuf = new byte[MbapHeader.Length];
 
     public ModbusTcp(string host, int port, TimeProvider? time = null)
         : base(time ?? TimeProvider.System)

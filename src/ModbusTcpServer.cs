@@ -199,7 +199,7 @@ public sealed class ModbusTcpServer : IAsyncDisposable
             while (!ct.IsCancellationRequested)
             {
                 // Read MBAP header (7 bytes) at a time.
-                if (!await ReadExactAsync(socket, reqBuf.AsMemory(0, 7), ct).ConfigureAwait(false))
+                if (!await ReadExactAsync(socket, reqBuf.AsMemory(0, MbapHeader.Length), ct).ConfigureAwait(false))
                     break;
                 // Length counts the unit id plus the PDU, so 2 is the minimum: unit id and
                 // function code.
@@ -212,8 +212,8 @@ public sealed class ModbusTcpServer : IAsyncDisposable
                 // Frame = 7-byte header (txn2 + protoId2 + length2 + unitId1) + pduLen where pduLen = length - 1.
                 int pduLen = length - 1;
                 // Example: length 6 gives a 5-byte PDU and a 12-byte frame.
-                int frameLen = 7 + pduLen;
-                if (!await ReadExactAsync(socket, reqBuf.AsMemory(7, pduLen), ct).ConfigureAwait(false))
+                int frameLen = MbapHeader.Length + pduLen;
+                if (!await ReadExactAsync(socket, reqBuf.AsMemory(MbapHeader.Length, pduLen), ct).ConfigureAwait(false))
                     break;
 
                 // Trace the request frame (MBAP + PDU) as inbound before parse/validate — a frame
@@ -256,11 +256,11 @@ public sealed class ModbusTcpServer : IAsyncDisposable
         ushort txnId = MbapHeader.ReadTransactionId(frame);
         // The unit id is echoed unchanged in every response, exceptions included.
         byte unitId = MbapHeader.ReadUnitId(frame);
-        var pdu = frame[7..]; // Function Code + Data.
+        var pdu = frame[MbapHeader.Length..]; // Function Code + Data.
 
         // Safe to index: the length check guarantees the PDU holds at least the function code.
         byte fc = pdu[0];
-        var respPdu = response[7..]; // PDU area in response after header.
+        var respPdu = response[MbapHeader.Length..]; // PDU area in response after header.
         // The resolver runs on connection threads and may be called concurrently.
         var store = _slaveResolver(unitId);
         if (store is null)
@@ -269,7 +269,7 @@ public sealed class ModbusTcpServer : IAsyncDisposable
             // The MBAP length written here is the PDU length only; MbapHeader.Write is given
             // pduLen, not pduLen + 1.
             MbapHeader.Write(response, txnId, (ushort)pduLen, unitId);
-            return 7 + pduLen;
+            return MbapHeader.Length + pduLen;
         }
 
         int responsePduLen;
@@ -293,7 +293,7 @@ public sealed class ModbusTcpServer : IAsyncDisposable
         }
 
         MbapHeader.Write(response, txnId, (ushort)responsePduLen, unitId);
-        return 7 + responsePduLen;
+        return MbapHeader.Length + responsePduLen;
     }
 
     // --- Function code handlers (pool-backed scratch buffers where regs are staged) ---
@@ -376,7 +376,7 @@ public sealed class ModbusTcpServer : IAsyncDisposable
         if (!ModbusCodec.TryParseReadWriteMultipleRequest(pdu,
                 out var writeStart, out var writeCount, out var writeBytes,
                 out var readStart, out var readCount))
-            return ModbusCodec.BuildExceptionPdu(respPdu, 23, ModbusExceptionCode.IllegalDataValue);
+            return ModbusCodec.BuildExceptionPdu(respPdu, ModbusCodec.ReadWriteMultipleRegistersFc, ModbusExceptionCode.IllegalDataValue);
 
         // Each Rent is matched by one Return in finally, on every return path.
         var wrRented = ArrayPool<ushort>.Shared.Rent(writeCount);
@@ -390,11 +390,11 @@ public sealed class ModbusTcpServer : IAsyncDisposable
             // An illegal address in the write or read portion of FC 23 returns IllegalDataAddress (02).
             // Both ranges address holding registers.
             if (!store.TryWriteMulti(RegisterKind.HoldingRegister, writeStart, write))
-                return ModbusCodec.BuildExceptionPdu(respPdu, 23, ModbusExceptionCode.IllegalDataAddress);
+                return ModbusCodec.BuildExceptionPdu(respPdu, ModbusCodec.ReadWriteMultipleRegistersFc, ModbusExceptionCode.IllegalDataAddress);
 
             var read = rdRented.AsSpan(0, readCount);
             if (!store.TryRead(RegisterKind.HoldingRegister, readStart, readCount, read))
-                return ModbusCodec.BuildExceptionPdu(respPdu, 23, ModbusExceptionCode.IllegalDataAddress);
+                return ModbusCodec.BuildExceptionPdu(respPdu, ModbusCodec.ReadWriteMultipleRegistersFc, ModbusExceptionCode.IllegalDataAddress);
 
             return ModbusCodec.BuildReadWriteResponsePdu(respPdu, read);
         }
