@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace Draverio.Modbus;
 
 /// <summary>CRC-16/Modbus (poly 0xA001 reflected, init 0xFFFF).</summary>

@@ -1,8 +1,3 @@
-using System.Buffers;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using Microsoft.Extensions.Logging.Abstractions;
-
 namespace Draverio.Modbus;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Runtime.CompilerServices;
-using Microsoft.Extensions.Logging.Abstractions;
-
 namespace Draverio.Modbus;
 
 /// <summary>
