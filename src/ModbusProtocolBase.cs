@@ -346,7 +346,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         // ValueConverter reorders words into big-endian canonical bytes, so each case reads from
         // the start of this buffer.
         Span<byte> raw = stackalloc byte[8]; // 栈上零分配；最多 4 寄存器 = 8 字节
-        ValueConverter.ToCanonicalBytesInternal(regs, order, raw);
+        ValueConverter.ToCanonicalBytes(regs, order, raw);
         return type switch
         {
             ModbusDataType.Int16 => (T)Convert.ChangeType(BinaryPrimitives.ReadInt16BigEndian(raw), typeof(T), System.Globalization.CultureInfo.InvariantCulture),

@@ -153,7 +153,7 @@ public static class ValueConverter
         return true;
     }
 
-    internal static void ToCanonicalBytesInternal(ReadOnlySpan<ushort> regs, WordOrder order, Span<byte> bytes)
+    internal static void ToCanonicalBytes(ReadOnlySpan<ushort> regs, WordOrder order, Span<byte> bytes)
     {
         int len = regs.Length;
         for (int i = 0; i < len; i++)
@@ -176,10 +176,8 @@ public static class ValueConverter
         }
     }
 
-    private static void ToCanonicalBytes(ReadOnlySpan<ushort> regs, WordOrder order, Span<byte> bytes) => ToCanonicalBytesInternal(regs, order, bytes);
-
     /// <summary>
-    /// The inverse of ToCanonicalBytesInternal for the same order; an odd trailing byte is ignored.
+    /// The inverse of ToCanonicalBytes for the same order; an odd trailing byte is ignored.
     /// </summary>
     internal static ushort[] FromCanonicalBytes(ReadOnlySpan<byte> canonical, WordOrder order)
     {
