@@ -279,12 +279,12 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
 
     /// <summary>按 <see cref="ModbusDataType"/> 批量读 N 个相同类型标量（FC 03 HR，总寄存器数 ≤125 一次读完）。
     /// 解码按值切片零拷贝。</summary>
-    public async Task<T[]> ReadHoldingAsync<T>(byte slaveAddress, ushort start, ushort count, WordOrder? order = null, CancellationToken ct = default)
-        => await ReadBulkAsync<T>(slaveAddress, RegisterKind.HoldingRegister, start, count, order, ct);
+    public Task<T[]> ReadHoldingAsync<T>(byte slaveAddress, ushort start, ushort count, WordOrder? order = null, CancellationToken ct = default)
+        => ReadBulkAsync<T>(slaveAddress, RegisterKind.HoldingRegister, start, count, order, ct);
 
     /// <summary>同上，批量读输入寄存器类型化批量（FC 04，零拷贝）。</summary>
-    public async Task<T[]> ReadInputAsync<T>(byte slaveAddress, ushort start, ushort count, WordOrder? order = null, CancellationToken ct = default)
-        => await ReadBulkAsync<T>(slaveAddress, RegisterKind.InputRegister, start, count, order, ct);
+    public Task<T[]> ReadInputAsync<T>(byte slaveAddress, ushort start, ushort count, WordOrder? order = null, CancellationToken ct = default)
+        => ReadBulkAsync<T>(slaveAddress, RegisterKind.InputRegister, start, count, order, ct);
 
     /// <summary>按 <see cref="ModbusDataType"/> 批量写 N 个相同类型标量（FC 16，单次 ≤123 reg，超出抛 ArgumentOutOfRangeException 由调用方分批）。
     /// <paramref name="order"/> 为 null 时用 <see cref="DefaultWordOrder"/>。</summary>

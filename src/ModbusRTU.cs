@@ -7,7 +7,7 @@ namespace Draverio.Modbus;
 /// 与 <see cref="ModbusRtuOverTcp"/>（构造时仅存 host/port，open 时创建 TCP 传输）对齐。</summary>
 public sealed class ModbusRTU : ModbusProtocolBase
 {
-    private ModbusRtuFrameReader _reader;
+    private ModbusRtuFrameReader? _reader;
     private readonly TimeSpan _frameGap;
     private readonly string? _portName;
     private readonly int _baud;

@@ -135,7 +135,7 @@ public sealed class ModbusRtuFrameReader
             {
                 // Buffer full without a gap: drop what is buffered and count it rather than throwing.
                 _count = 0;
-                OverflowDropCount = OverflowDropCount + 1;
+                OverflowDropCount++;
                 space = MaxFrameBytes;
             }
             int take = Math.Min(space, n - offset);

@@ -67,7 +67,7 @@ public sealed class ModbusRtuOverTcp : ModbusProtocolBase
             // Reuse the read still in flight after an earlier idle timeout or cancellation. It is
             // started with CancellationToken.None so that cancelling a call never abandons a read
             // that already owns _chunk.
-            _pendingRead ??= Transport.ReadAsync(_chunk, CancellationToken.None).AsTask();
+            _pendingRead ??= Transport!.ReadAsync(_chunk, CancellationToken.None).AsTask();
 
             int n;
             try
