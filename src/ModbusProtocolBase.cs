@@ -254,7 +254,7 @@ public abstract class ModbusProtocolBase : IModbusProtocol, IAsyncDisposable
         {
             respSlave = frame[0];
             // For RTU the PDU excludes the slave byte in front and the two CRC bytes at the end;
-            // for TCP it starts after the 7-byte MBAP header plus unit id.
+            // for TCP it starts after the 7-byte MBAP header, whose last byte is the unit id.
             pdu = frame.AsSpan(1, frame.Length - 3);
         }
         if (respSlave != slaveAddress)

@@ -266,8 +266,8 @@ public sealed class ModbusTcpServer : IAsyncDisposable
         if (store is null)
         {
             int pduLen = ModbusCodec.BuildExceptionPdu(respPdu, fc, ModbusExceptionCode.IllegalDataAddress);
-            // The MBAP length written here is the PDU length only; MbapHeader.Write is given
-            // pduLen, not pduLen + 1.
+            // MbapHeader.Write is given pduLen, not pduLen + 1: it adds the unit id byte to the
+            // length field itself.
             MbapHeader.Write(response, txnId, (ushort)pduLen, unitId);
             return MbapHeader.Length + pduLen;
         }
