@@ -252,7 +252,7 @@ public sealed class ModbusTcpServer : IAsyncDisposable
     /// <summary>Runs the request handler with in-place response construction. Returns bytes written into <paramref name="response"/>.</summary>
     private int ProcessRequest(ReadOnlySpan<byte> frame, Span<byte> response)
     {
-        // 1. Transaction ID + Unit ID from MBAP header.
+        // Transaction ID + Unit ID from MBAP header.
         ushort txnId = MbapHeader.ReadTransactionId(frame);
         // The unit id is echoed unchanged in every response, exceptions included.
         byte unitId = MbapHeader.ReadUnitId(frame);
