@@ -48,7 +48,7 @@ internal static class Loopback
         return [.. body, (byte)crc, (byte)(crc >> 8)];
     }
 
-    /// <summary>Opens the client and runs every J1/J2 call and a typed value against the store of unit 1.</summary>
+    /// <summary>Opens the client and runs every read and write call, FC23 and a typed value against the store of unit 1.</summary>
     public static async Task ExerciseAsync(ModbusProtocolBase client, SlaveDataStore store)
     {
         var traced = new List<bool>();
