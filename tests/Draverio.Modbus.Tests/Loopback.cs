@@ -14,14 +14,21 @@ internal static class Loopback
         return server;
     }
 
-    /// <summary>A port on which nothing listens.</summary>
-    public static int FreePort()
+    /// <summary>A started listener on a free loopback port; disposing it stops it.</summary>
+    public static TcpListener Listen()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        return listener;
+    }
+
+    public static int PortOf(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    /// <summary>A port on which nothing listens.</summary>
+    public static int FreePort()
+    {
+        using var listener = Listen();
+        return PortOf(listener);
     }
 
     /// <summary>Sends one MBAP request with the given unit and PDU; returns the reply's PDU.</summary>

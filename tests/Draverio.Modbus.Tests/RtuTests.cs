@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using Draverio.Modbus.Stubs;
 using Microsoft.Extensions.DependencyInjection;
@@ -60,60 +59,44 @@ public class RtuTests
     [Fact]
     public async Task RtuOverTcpDecoder_FindsTheReplyInNoise_AndDropsAnIdlePartialFrame()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
-        {
-            await using var client = ModbusFactory.CreateRtuOverTcp("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            await client.OpenAsync();
-            using var peer = await listener.AcceptSocketAsync();
-            byte[] reply = Loopback.RtuFrame(1, 0x03, 2, 0x12, 0x34);
+        using var listener = Loopback.Listen();
+        await using var client = ModbusFactory.CreateRtuOverTcp("127.0.0.1", Loopback.PortOf(listener));
+        await client.OpenAsync();
+        using var peer = await listener.AcceptSocketAsync();
+        byte[] reply = Loopback.RtuFrame(1, 0x03, 2, 0x12, 0x34);
 
-            Task<ushort[]> noisy = client.ReadHoldingRegistersAsync(1, 0, 1);
-            await peer.ReceiveAsync(new byte[8]);
-            await peer.SendAsync((byte[])[0x01, 0x7F, 0x55, .. reply]);
-            Assert.Equal(new ushort[] { 0x1234 }, await noisy);
-            Assert.Equal(3, client.FrameResyncCount);
+        Task<ushort[]> noisy = client.ReadHoldingRegistersAsync(1, 0, 1);
+        await peer.ReceiveAsync(new byte[8]);
+        await peer.SendAsync((byte[])[0x01, 0x7F, 0x55, .. reply]);
+        Assert.Equal(new ushort[] { 0x1234 }, await noisy);
+        Assert.Equal(3, client.FrameResyncCount);
 
-            Task<ushort[]> split = client.ReadHoldingRegistersAsync(1, 0, 1);
-            await peer.ReceiveAsync(new byte[8]);
-            await peer.SendAsync(reply[..3]);
-            await Task.Delay(200);
-            await peer.SendAsync(reply);
-            Assert.Equal(new ushort[] { 0x1234 }, await split);
-            Assert.Equal(1, client.PartialFrameDropCount);
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        Task<ushort[]> split = client.ReadHoldingRegistersAsync(1, 0, 1);
+        await peer.ReceiveAsync(new byte[8]);
+        await peer.SendAsync(reply[..3]);
+        await Task.Delay(200);
+        await peer.SendAsync(reply);
+        Assert.Equal(new ushort[] { 0x1234 }, await split);
+        Assert.Equal(1, client.PartialFrameDropCount);
     }
 
     [Fact]
     public async Task RtuOverTcp_ReopenedAfterACallThatTimedOut_GetsItsReply()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
-        {
-            await using var client = ModbusFactory.CreateRtuOverTcp("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            client.DefaultTimeout = TimeSpan.FromMilliseconds(300);
-            await client.OpenAsync();
-            using var silent = await listener.AcceptSocketAsync();
-            await Assert.ThrowsAsync<TimeoutException>(() => client.ReadHoldingRegistersAsync(1, 0, 1));
+        using var listener = Loopback.Listen();
+        await using var client = ModbusFactory.CreateRtuOverTcp("127.0.0.1", Loopback.PortOf(listener));
+        client.DefaultTimeout = TimeSpan.FromMilliseconds(300);
+        await client.OpenAsync();
+        using var silent = await listener.AcceptSocketAsync();
+        await Assert.ThrowsAsync<TimeoutException>(() => client.ReadHoldingRegistersAsync(1, 0, 1));
 
-            await client.CloseAsync();
-            await client.OpenAsync();
-            using var peer = await listener.AcceptSocketAsync();
-            Task<ushort[]> read = client.ReadHoldingRegistersAsync(1, 0, 1);
-            await peer.ReceiveAsync(new byte[8]);
-            await peer.SendAsync(Loopback.RtuFrame(1, 0x03, 2, 0x12, 0x34));
-            Assert.Equal(new ushort[] { 0x1234 }, await read);
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        await client.CloseAsync();
+        await client.OpenAsync();
+        using var peer = await listener.AcceptSocketAsync();
+        Task<ushort[]> read = client.ReadHoldingRegistersAsync(1, 0, 1);
+        await peer.ReceiveAsync(new byte[8]);
+        await peer.SendAsync(Loopback.RtuFrame(1, 0x03, 2, 0x12, 0x34));
+        Assert.Equal(new ushort[] { 0x1234 }, await read);
     }
 
     [Fact]
@@ -123,50 +106,40 @@ public class RtuTests
         Assert.Equal(TimeSpan.FromMilliseconds(2), ModbusFactory.FrameGapFor(115200));
         Assert.Throws<ArgumentOutOfRangeException>(() => ModbusFactory.FrameGapFor(0));
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var transport = new TcpTransport("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-        try
-        {
-            await transport.OpenAsync(default);
-            using var peer = await listener.AcceptSocketAsync();
-            var reader = new ModbusRtuFrameReader(transport, TimeSpan.FromMilliseconds(50), TimeProvider.System);
+        using var listener = Loopback.Listen();
+        using var transport = new TcpTransport("127.0.0.1", Loopback.PortOf(listener));
+        await transport.OpenAsync(default);
+        using var peer = await listener.AcceptSocketAsync();
+        var reader = new ModbusRtuFrameReader(transport, TimeSpan.FromMilliseconds(50), TimeProvider.System);
 
-            Task<byte[]> first = reader.ReadFrameAsync(default).AsTask();
-            await peer.SendAsync(new byte[] { 1, 2, 3 });
-            await Task.Delay(200);
-            await peer.SendAsync(new byte[] { 4, 5 });
-            Assert.Equal(new byte[] { 1, 2, 3 }, await first);
-            Assert.Equal(new byte[] { 4, 5 }, await reader.ReadFrameAsync(default));
+        Task<byte[]> first = reader.ReadFrameAsync(default).AsTask();
+        await peer.SendAsync(new byte[] { 1, 2, 3 });
+        await Task.Delay(200);
+        await peer.SendAsync(new byte[] { 4, 5 });
+        Assert.Equal(new byte[] { 1, 2, 3 }, await first);
+        Assert.Equal(new byte[] { 4, 5 }, await reader.ReadFrameAsync(default));
 
-            await peer.SendAsync(new byte[ModbusRtuFrameReader.MaxFrameBytes + 40]);
-            Assert.Equal(40, (await reader.ReadFrameAsync(default)).Length);
-            Assert.Equal(1, reader.OverflowDropCount);
+        await peer.SendAsync(new byte[ModbusRtuFrameReader.MaxFrameBytes + 40]);
+        Assert.Equal(40, (await reader.ReadFrameAsync(default)).Length);
+        Assert.Equal(1, reader.OverflowDropCount);
 
-            // A peer that closes the stream ends the wait for a frame with an IOException, not a spin.
-            peer.Shutdown(SocketShutdown.Both);
-            await Assert.ThrowsAsync<IOException>(() => Task.Run(() => reader.ReadFrameAsync(default).AsTask()).WaitAsync(TimeSpan.FromSeconds(5)));
-        }
-        finally
-        {
-            await transport.CloseAsync();
-            listener.Stop();
-        }
+        // A peer that closes the stream ends the wait for a frame with an IOException, not a spin.
+        peer.Shutdown(SocketShutdown.Both);
+        await Assert.ThrowsAsync<IOException>(() => Task.Run(() => reader.ReadFrameAsync(default).AsTask()).WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }
 
 /// <summary>The device stand-in behind a loopback TCP port, as behind a gateway in transparent mode.</summary>
 internal sealed class Gateway : IAsyncDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly TcpListener _listener = Loopback.Listen();
     private readonly CancellationTokenSource _cts = new();
 
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    public int Port => Loopback.PortOf(_listener);
 
     public static Gateway Start(int serverPort)
     {
         var gateway = new Gateway();
-        gateway._listener.Start();
         _ = new RtuDevice(serverPort).ServeTcpAsync(gateway._listener, gateway._cts.Token);
         return gateway;
     }

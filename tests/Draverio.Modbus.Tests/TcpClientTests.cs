@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Draverio.Modbus.Tests;
@@ -78,26 +76,18 @@ public class TcpClientTests
     [Fact]
     public async Task SilentPeer_TimesOutNamingSlaveAndFc_AndRefusesAConcurrentCall()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
-        {
-            await using var client = ModbusFactory.CreateTcp("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            client.DefaultTimeout = TimeSpan.FromMilliseconds(300);
-            await client.OpenAsync();
-            using var peer = await listener.AcceptSocketAsync();
+        using var listener = Loopback.Listen();
+        await using var client = ModbusFactory.CreateTcp("127.0.0.1", Loopback.PortOf(listener));
+        client.DefaultTimeout = TimeSpan.FromMilliseconds(300);
+        await client.OpenAsync();
+        using var peer = await listener.AcceptSocketAsync();
 
-            Task first = client.ReadHoldingRegistersAsync(7, 0, 1);
-            var busy = await Assert.ThrowsAsync<InvalidOperationException>(() => client.ReadInputRegistersAsync(7, 0, 1));
-            Assert.Contains("FC 0x04", busy.Message);
-            var timeout = await Assert.ThrowsAsync<TimeoutException>(() => first);
-            Assert.Contains("slave 7", timeout.Message);
-            Assert.Contains("FC 0x03", timeout.Message);
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        Task first = client.ReadHoldingRegistersAsync(7, 0, 1);
+        var busy = await Assert.ThrowsAsync<InvalidOperationException>(() => client.ReadInputRegistersAsync(7, 0, 1));
+        Assert.Contains("FC 0x04", busy.Message);
+        var timeout = await Assert.ThrowsAsync<TimeoutException>(() => first);
+        Assert.Contains("slave 7", timeout.Message);
+        Assert.Contains("FC 0x03", timeout.Message);
     }
 
     [Fact]
